@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 
 /// <summary>
 /// Builds Module1's structures on the stand-in heap, below 2 GiB as its 4-byte pointers need, at
@@ -22,6 +23,17 @@ internal static unsafe class Heap
     public static void Link(void* Block, int Offset, void* Target)
     {
         *(int*)((byte*)Block + Offset) = (int)Target;
+    }
+
+    /// <summary>
+    /// Returns a copy of Text as bytes with a terminator.
+    /// </summary>
+    public static sbyte* Bytes(string Text)
+    {
+        byte[] bytes = Encoding.ASCII.GetBytes(Text + "\0");
+        byte* block = Alloc(bytes.Length);
+        bytes.CopyTo(new Span<byte>(block, bytes.Length));
+        return (sbyte*)block;
     }
 
     public static char* Wide(string Text)

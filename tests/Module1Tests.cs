@@ -8,20 +8,12 @@ using Xunit;
 
 public unsafe class SearchTests
 {
-    private static sbyte* Bytes(string Text)
-    {
-        byte[] bytes = Encoding.ASCII.GetBytes(Text + "\0");
-        byte* block = Heap.Alloc(bytes.Length);
-        bytes.CopyTo(new Span<byte>(block, bytes.Length));
-        return (sbyte*)block;
-    }
-
     [Fact]
     public void FindsNeedleIgnoringCase()
     {
-        sbyte* haystack = Bytes("Disk Defrag");
-        Assert.True(Module1.stristr(haystack, Bytes("DEFRAG")) == haystack + 5);
-        Assert.True(Module1.stristr(haystack, Bytes("defrags")) == null);
+        sbyte* haystack = Heap.Bytes("Disk Defrag");
+        Assert.True(Module1.stristr(haystack, Heap.Bytes("DEFRAG")) == haystack + 5);
+        Assert.True(Module1.stristr(haystack, Heap.Bytes("defrags")) == null);
 
         char* wide = Heap.Wide("Disk Defrag");
         Assert.True(Module1.stristrW(wide, Heap.Wide("dEfRaG")) == wide + 5);
@@ -31,9 +23,9 @@ public unsafe class SearchTests
     [Fact]
     public void EmptyAndNullArguments()
     {
-        sbyte* haystack = Bytes("abc");
-        Assert.True(Module1.stristr(haystack, Bytes("")) == haystack);
-        Assert.True(Module1.stristr(Bytes(""), Bytes("")) == null);
+        sbyte* haystack = Heap.Bytes("abc");
+        Assert.True(Module1.stristr(haystack, Heap.Bytes("")) == haystack);
+        Assert.True(Module1.stristr(Heap.Bytes(""), Heap.Bytes("")) == null);
         Assert.True(Module1.stristr(null, haystack) == null);
         Assert.True(Module1.stristr(haystack, null) == null);
 
@@ -304,9 +296,7 @@ public unsafe class ShortNameTests
     {
         // By hand: R 82, E 41 + 69 = 110, A 55 + 65 = 120, D 128, M 64 + 77 = 141, E 198 + 69
         // wraps to 11, then 165, 242, T 205, X 230 + 88 wraps to 62, T 31 + 84 = 115.
-        byte* name = Heap.Alloc(11);
-        Encoding.ASCII.GetBytes("README  TXT").CopyTo(new Span<byte>(name, 11));
-        Assert.Equal(115, Module1.CalculateShortNameCheckSum(name));
+        Assert.Equal(115, Module1.CalculateShortNameCheckSum((byte*)Heap.Bytes("README  TXT")));
     }
 }
 
