@@ -298,7 +298,8 @@ internal class Module1
     /// Appends a copy of NewString to a null-terminated array of string pointers and returns the
     /// array. realloc may move the array, so the caller must use the returned pointer in place of
     /// the old one. The array and the copies come from this C runtime's heap. A null NewString
-    /// returns Array unchanged, and null is returned when memory runs out.
+    /// returns Array unchanged. When memory runs out, null is returned, except that an array that
+    /// was already grown comes back with its old strings and without the new one.
     /// </summary>
     internal static unsafe char** AddArrayString(char** Array, char* NewString)
     {
@@ -317,6 +318,7 @@ internal class Module1
             *(int*)result = (int)copy;
             if (copy == null)
             {
+                free(result);
                 return null;
             }
             *(int*)((byte*)result + 4) = 0;
@@ -342,7 +344,8 @@ internal class Module1
         *(int*)((byte*)numPtr + i * 4) = (int)s;
         if (s == null)
         {
-            return null;
+            // The null copy now ends the array, which keeps its old strings.
+            return numPtr;
         }
         *(int*)((byte*)numPtr + i * 4 + 4) = 0;
         return numPtr;
