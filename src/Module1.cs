@@ -230,30 +230,30 @@ internal class Module1
     {
         if (Haystack != null && Needle != null)
         {
-            sbyte* ptr = Haystack;
-            sbyte* ptr2 = Needle;
+            sbyte* position = Haystack;
+            sbyte* needleEnd = Needle;
             if (*Needle != 0)
             {
                 do
                 {
-                    ptr2++;
+                    needleEnd++;
                 }
-                while (*ptr2 != 0);
+                while (*needleEnd != 0);
             }
             // This is Needle's length without its terminator, and each comparison is bounded to it
             // so the text after a match is ignored.
-            uint length = (uint)(ptr2 - Needle);
+            uint length = (uint)(needleEnd - Needle);
             if (*Haystack != 0)
             {
                 do
                 {
-                    if (_strnicmp(ptr, Needle, length) == 0)
+                    if (_strnicmp(position, Needle, length) == 0)
                     {
-                        return ptr;
+                        return position;
                     }
-                    ptr++;
+                    position++;
                 }
-                while (*ptr != 0);
+                while (*position != 0);
             }
         }
         return null;
@@ -267,28 +267,28 @@ internal class Module1
     {
         if (Haystack != null && Needle != null)
         {
-            char* ptr = Haystack;
-            char* ptr2 = Needle;
+            char* position = Haystack;
+            char* needleEnd = Needle;
             if (*Needle != '\0')
             {
                 do
                 {
-                    ptr2++;
+                    needleEnd++;
                 }
-                while (*ptr2 != '\0');
+                while (*needleEnd != '\0');
             }
-            uint length = (uint)(ptr2 - Needle);
+            uint length = (uint)(needleEnd - Needle);
             if (*Haystack != '\0')
             {
                 do
                 {
-                    if (_wcsnicmp(ptr, Needle, length) == 0)
+                    if (_wcsnicmp(position, Needle, length) == 0)
                     {
-                        return ptr;
+                        return position;
                     }
-                    ptr++;
+                    position++;
                 }
-                while (*ptr != '\0');
+                while (*position != '\0');
             }
         }
         return null;
