@@ -335,20 +335,20 @@ internal class Module1
         }
         // Room for i entries, the new one and the terminator. Example: 3 existing strings grow the
         // block to 20 bytes.
-        char** numPtr = (char**)realloc(Array, (uint)(i * 4 + 8));
-        if (numPtr == null)
+        char** grownArray = (char**)realloc(Array, (uint)(i * 4 + 8));
+        if (grownArray == null)
         {
             return null;
         }
-        char* s = _wcsdup(NewString);
-        *(int*)((byte*)numPtr + i * 4) = (int)s;
-        if (s == null)
+        char* newCopy = _wcsdup(NewString);
+        *(int*)((byte*)grownArray + i * 4) = (int)newCopy;
+        if (newCopy == null)
         {
             // The null copy now ends the array, which keeps its old strings.
-            return numPtr;
+            return grownArray;
         }
-        *(int*)((byte*)numPtr + i * 4 + 4) = 0;
-        return numPtr;
+        *(int*)((byte*)grownArray + i * 4 + 4) = 0;
+        return grownArray;
     }
 
     /// <summary>
