@@ -513,7 +513,7 @@ internal class Module1
         {
             do
             {
-                ulong lcn = (ulong)*(long*)fragment;
+                ulong lcn = *(ulong*)fragment;
                 if (lcn != ulong.MaxValue)
                 {
                     // nextLcn 0 means no real run has been seen yet, so the first run never counts
@@ -524,9 +524,9 @@ internal class Module1
                     }
                     // The field at +8 is the VCN following this run, so nextLcn becomes the LCN
                     // just past it.
-                    nextLcn = (ulong)*(long*)((byte*)fragment + 8) - lastVcn + lcn;
+                    nextLcn = *(ulong*)((byte*)fragment + 8) - lastVcn + lcn;
                 }
-                lastVcn = (ulong)*(long*)((byte*)fragment + 8);
+                lastVcn = *(ulong*)((byte*)fragment + 8);
                 fragment = (FileFragmentsStruct*)*(int*)((byte*)fragment + 16);
             }
             while (fragment != null);
@@ -556,7 +556,7 @@ internal class Module1
         FileFragmentsStruct* fragment = (FileFragmentsStruct*)*(int*)((byte*)Item + 72);
         while (fragment != null)
         {
-            ulong lcn = (ulong)*(long*)fragment;
+            ulong lcn = *(ulong*)fragment;
             if (lcn != ulong.MaxValue)
             {
                 // A run that does not start where the previous one ended closes the fragment from
@@ -588,11 +588,11 @@ internal class Module1
                 }
                 // The field at +8 is the VCN following this run, so length is the distance from
                 // where the previous run ended.
-                ulong length = (ulong)*(long*)((byte*)fragment + 8) - lastVcn;
-                fragmentEnd = fragmentEnd + length;
+                ulong length = *(ulong*)((byte*)fragment + 8) - lastVcn;
+                fragmentEnd += length;
                 nextLcn = length + lcn;
             }
-            lastVcn = (ulong)*(long*)((byte*)fragment + 8);
+            lastVcn = *(ulong*)((byte*)fragment + 8);
             fragment = (FileFragmentsStruct*)*(int*)((byte*)fragment + 16);
         }
         // No break follows the last fragment, so it is tested here in the same way.
